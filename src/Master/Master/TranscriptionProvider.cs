@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Text.Json;
 using SysIOPath			= System.IO.Path;
-using ACL.Base;
 using WhisperCli.RPC;
 
 namespace WhisperCli.Master

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 
 using ACL.UI.Web;
-using ACL.Base;
 using StreamJsonRpc;
 using ACL.Net;
 
