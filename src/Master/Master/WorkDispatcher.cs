@@ -39,6 +39,7 @@ namespace WhisperCli.Master
 					if(_Pending.Count > 0 && _Idle.Count > 0 && _Idle[0] == entry)
 					{
 						_Idle.RemoveAt(0);
+						System.Threading.Monitor.PulseAll(_Lock);
 						return _Pending.Dequeue();
 					}
 
@@ -46,6 +47,7 @@ namespace WhisperCli.Master
 				}
 
 				_Idle.Remove(entry);
+				System.Threading.Monitor.PulseAll(_Lock);
 				return null;
 			}
 		}

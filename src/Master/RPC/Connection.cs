@@ -46,6 +46,7 @@ namespace WhisperCli.RPC
 						break;
 					}
 					
+					case TranscriptChunk.Codes.Error :
 					case TranscriptChunk.Codes.Unexpected :
 					{
 						return false;
