@@ -37,11 +37,7 @@ namespace Master.Tests
 		[Fact]
 		public async Task MinionConnectsPingsTranscribesAndLeaves()
 		{
-			var probe					= new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			var port					= ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
-			
+			var port					= MasterProcessTests.FreePort();
 			var server					= new Server();
 			var connected				= new TaskCompletionSource<Connection>();
 			server.OnConnection			= connected.SetResult;
