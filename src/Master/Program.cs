@@ -45,16 +45,16 @@ namespace WhisperCli.Master
 			
 			string? line;
 			
-			while((line = Console.ReadLine()) != null)
+			while((line = Console.ReadLine()?.Trim()) != null)
 			{
-				if(line.Trim() != "")
+				if(line != "")
 				{
 					lock(Lock)
 					{
 						Unprinted++;
 					}
 					
-					Dispatcher.Enqueue(new Transcript { Url = line.Trim() });
+					Dispatcher.Enqueue(new Transcript { Url = line });
 				}
 			}
 			
