@@ -5,7 +5,6 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Text.Json;
-using SysIOPath			= System.IO.Path;
 using WhisperCli.RPC;
 
 namespace WhisperCli.Master
