@@ -25,10 +25,7 @@ namespace WhisperCli.RPC
 				throw new Exception("can only run one server!");
 			}
 			
-			if(Instance == null)
-			{
-				Instance					= this;
-			}
+			Instance						= this;
 		}
 		
 		public bool Handle(HttpHandlerArgs args)
@@ -76,14 +73,10 @@ namespace WhisperCli.RPC
 					
 					OnConnection(connection);
 				});
-				
-				return;
 			}
 			catch(Exception exception)
 			{
 				System.Diagnostics.Trace.WriteLine(exception);
-				
-				return;
 			}
 			finally
 			{
